@@ -4,8 +4,6 @@ using System.Net.Sockets;
 using System.IO;
 using System.Threading;
 using BoxApi.V2;
-using BoxApi.V2.Model.Fields;
-using BoxApi.V2.Model.Enum;
 using BoxApi.V2.Model;
 using BoxApi.V2.Authentication;
 using BoxApi.V2.Authentication.OAuth2;

@@ -56,6 +56,8 @@ namespace Backend.Tests
             foreach (string a in args) psi.ArgumentList.Add(a);
             psi.Environment["HOME"] = home ?? TempDir();
             psi.Environment["MONO_IOMAP"] = "all";
+            psi.Environment.Remove("XDG_CONFIG_HOME");
+            psi.Environment.Remove("XDG_DATA_HOME");
             if (env != null) foreach (var kv in env) psi.Environment[kv.Key] = kv.Value;
             using (var p = Process.Start(psi))
             {
@@ -69,6 +71,17 @@ namespace Backend.Tests
                 }
                 return new Run { Exit = p.ExitCode, Output = output.Result + err.Result };
             }
+        }
+
+        // Writes string values into a key of Mono's registry below HOME (or below MONO_REGISTRY_PATH).
+        public static void Registry(string root, string key, params string[] namesAndValues)
+        {
+            string dir = Path.Combine(root, key.ToLowerInvariant().Replace('\\', '/'));
+            Directory.CreateDirectory(dir);
+            string values = "";
+            for (int i = 0; i < namesAndValues.Length; i += 2)
+                values += "<value name=\"" + namesAndValues[i] + "\" type=\"string\">" + namesAndValues[i + 1] + "</value>";
+            File.WriteAllText(Path.Combine(dir, "values.xml"), "<values>" + values + "</values>");
         }
 
         // The values of the >>>TAG>>>value<<<TAG<<< blocks, in order.

@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace Backend.Tests
+{
+    public class BoxTests
+    {
+        readonly string home = Run.TempDir();
+        readonly string dir = Run.Install("002_boxcom");
+
+        string BackupFolder => Path.Combine(home, ".config", "box-stand-in", "0", "Cloud Backup Robot");
+        string Tokens => Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "cloudbackuprobot", "values.xml");
+
+        // The tokens that auth would have stored for the uid.
+        public BoxTests()
+        {
+            Run.Registry(Path.Combine(home, ".mono", "registry", "CurrentUser"), @"Software\CloudBackupRobot", "atoken_u1", "old-access", "rtoken_u1", "old-refresh");
+        }
+
+        Run Boxcom(params string[] args)
+        {
+            return Run.Mono(dir, "boxcom.exe", home, args);
+        }
+
+        [Fact]
+        public void TestRefreshesAndStoresTheTokens()
+        {
+            var run = Boxcom("--c=test", "--uid=u1");
+
+            Assert.True(run.Exit == 0, run.ToString());
+            Assert.Equal(new[] { Environment.UserName }, run.Tagged("INFO"));
+            Assert.Contains("RES:0", run.Output);
+            string tokens = File.ReadAllText(Tokens);
+            Assert.Contains("rtoken_u1", tokens);
+            Assert.DoesNotContain("old-refresh", tokens);
+        }
+
+        [Fact]
+        public void UploadStoresTheSourceInTheBackupFolder()
+        {
+            string src = Path.Combine(Run.TempDir(), "src.zip");
+            File.WriteAllBytes(src, new byte[] { 1, 2, 3, 4, 5 });
+
+            var run = Boxcom("--c=upload", "--uid=u1", "--src=" + src, "--dst=backup.zip");
+
+            Assert.True(run.Exit == 0, run.ToString());
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, File.ReadAllBytes(Path.Combine(BackupFolder, "backup.zip")));
+        }
+
+        [Fact]
+        public void DeleteRemovesTheFileFromTheBackupFolder()
+        {
+            Directory.CreateDirectory(BackupFolder);
+            File.WriteAllText(Path.Combine(BackupFolder, "old.zip"), "old");
+            File.WriteAllText(Path.Combine(BackupFolder, "keep.zip"), "keep");
+
+            var run = Boxcom("--c=delete", "--uid=u1", "--dst=old.zip");
+
+            Assert.True(run.Exit == 0, run.ToString());
+            Assert.False(File.Exists(Path.Combine(BackupFolder, "old.zip")));
+            Assert.True(File.Exists(Path.Combine(BackupFolder, "keep.zip")));
+        }
+
+        [Fact]
+        public void AUidWithoutTokensFails()
+        {
+            var run = Boxcom("--c=upload", "--uid=nobody", "--src=" + Path.Combine(home, "none.zip"), "--dst=none.zip");
+
+            Assert.Equal(255, run.Exit);
+            Assert.Single(run.Tagged("ERROR"));
+            Assert.Contains("RES:-1", run.Output);
+        }
+    }
+}
