@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using Xunit;
+
+namespace Backend.Tests
+{
+    public class GoogleDriveTests
+    {
+        readonly string home = Run.TempDir();
+        readonly string dir = Run.Install("004_googledrive");
+
+        string Drive => Path.Combine(home, ".config", "google-drive-stand-in", "u1");
+
+        // Signs u1 in through the stand-in, as a user would before running the program.
+        public GoogleDriveTests()
+        {
+            Assert.Equal(0, Run.Start(Path.Combine(Run.Root, "stubs", "google-signin"), new[] { "u1" }, home, home, null).Exit);
+        }
+
+        Run GoogleDrive(params string[] args)
+        {
+            return Run.Mono(dir, "googledrive.exe", home, args);
+        }
+
+        // The stored files' metadata, each with the path of its bytes.
+        (JsonElement meta, string data)[] Files()
+        {
+            return Directory.GetFiles(Drive, "*.json")
+                .Select(f => (JsonDocument.Parse(File.ReadAllText(f)).RootElement, Path.ChangeExtension(f, ".data"))).ToArray();
+        }
+
+        static string Title((JsonElement meta, string data) file)
+        {
+            return file.meta.GetProperty("Title").GetString();
+        }
+
+        [Fact]
+        public void AuthCreatesTheBackupFolder()
+        {
+            var run = GoogleDrive("--c=auth", "--uid=u1");
+
+            Assert.True(run.Exit == 0, run.ToString());
+            Assert.Equal(new[] { "u1" }, run.Tagged("INFO"));
+            var folder = Assert.Single(Files());
+            Assert.Equal("Cloud Backup Robot", Title(folder));
+            Assert.Equal("application/vnd.google-apps.folder", folder.meta.GetProperty("MimeType").GetString());
+        }
+
+        [Fact]
+        public void TestLeavesNothingBehind()
+        {
+            var run = GoogleDrive("--c=test", "--uid=u1");
+
+            Assert.True(run.Exit == 0, run.ToString());
+            Assert.Empty(Directory.GetFiles(Drive));
+        }
+
+        [Fact]
+        public void UploadStoresTheSourceChunkByChunkInTheBackupFolder()
+        {
+            string src = Path.Combine(Run.TempDir(), "src.zip");
+            byte[] data = new byte[600000];
+            new Random(2).NextBytes(data);
+            File.WriteAllBytes(src, data);
+
+            var run = GoogleDrive("--c=upload", "--uid=u1", "--src=" + src, "--dst=backup.zip");
+
+            Assert.True(run.Exit == 0, run.ToString());
+            Assert.Equal(new[] { "43", "87", "99" }, run.Tagged("PROGRESS"));
+            var files = Files();
+            var folder = Assert.Single(files, f => Title(f) == "Cloud Backup Robot");
+            var backup = Assert.Single(files, f => Title(f) == "backup.zip");
+            Assert.Equal(folder.meta.GetProperty("Id").GetString(), backup.meta.GetProperty("Parents")[0].GetProperty("Id").GetString());
+            Assert.Equal(data, File.ReadAllBytes(backup.data));
+        }
+
+        [Fact]
+        public void DeleteRemovesTheFile()
+        {
+            string src = Path.Combine(Run.TempDir(), "src.zip");
+            File.WriteAllText(src, "backup");
+            Assert.Equal(0, GoogleDrive("--c=upload", "--uid=u1", "--src=" + src, "--dst=old.zip").Exit);
+
+            var run = GoogleDrive("--c=delete", "--uid=u1", "--dst=old.zip");
+
+            Assert.True(run.Exit == 0, run.ToString());
+            Assert.Contains("Del", run.Output);
+            Assert.DoesNotContain(Files(), f => Title(f) == "old.zip");
+        }
+
+        [Fact]
+        public void UploadOfAMissingSourceFails()
+        {
+            var run = GoogleDrive("--c=upload", "--uid=u1", "--src=" + Path.Combine(home, "none.zip"), "--dst=none.zip");
+
+            Assert.Equal(255, run.Exit);
+            Assert.Single(run.Tagged("ERROR"));
+        }
+    }
+}
