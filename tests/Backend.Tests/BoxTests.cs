@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Backend.Tests
@@ -8,14 +9,15 @@ namespace Backend.Tests
     {
         readonly string home = Run.TempDir();
         readonly string dir = Run.Install("002_boxcom");
+        readonly string tokens;
 
-        string BackupFolder => Path.Combine(home, ".config", "box-stand-in", "0", "Cloud Backup Robot");
-        string Tokens => Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "cloudbackuprobot", "values.xml");
+        // The one folder that the program makes in the account's root folder.
+        string BackupFolder => Directory.GetDirectories(Path.Combine(home, ".config", "box-stand-in", "0")).Single();
 
         // The tokens that auth would have stored for the uid.
         public BoxTests()
         {
-            Run.Registry(Path.Combine(home, ".mono", "registry", "CurrentUser"), @"Software\CloudBackupRobot", "atoken_u1", "old-access", "rtoken_u1", "old-refresh");
+            tokens = Run.Registry(Path.Combine(home, ".mono", "registry", "CurrentUser"), @"Software\CloudBackupRobot", "atoken_u1", "old-access", "rtoken_u1", "old-refresh");
         }
 
         Run Boxcom(params string[] args)
@@ -31,9 +33,9 @@ namespace Backend.Tests
             Assert.True(run.Exit == 0, run.ToString());
             Assert.Equal(new[] { Environment.UserName }, run.Tagged("INFO"));
             Assert.Contains("RES:0", run.Output);
-            string tokens = File.ReadAllText(Tokens);
-            Assert.Contains("rtoken_u1", tokens);
-            Assert.DoesNotContain("old-refresh", tokens);
+            string stored = File.ReadAllText(tokens);
+            Assert.Contains("rtoken_u1", stored);
+            Assert.DoesNotContain("old-refresh", stored);
         }
 
         [Fact]
@@ -49,17 +51,19 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void DeleteRemovesTheFileFromTheBackupFolder()
+        public void DeleteRemovesTheFileAndWithoutABackupFolderHasNothingToDo()
         {
-            Directory.CreateDirectory(BackupFolder);
-            File.WriteAllText(Path.Combine(BackupFolder, "old.zip"), "old");
-            File.WriteAllText(Path.Combine(BackupFolder, "keep.zip"), "keep");
+            var nothing = Boxcom("--c=delete", "--uid=u1", "--dst=old.zip");
+            Assert.True(nothing.Exit == 0, nothing.ToString());
+            string src = Path.Combine(Run.TempDir(), "src.zip");
+            File.WriteAllText(src, "old");
+            Assert.Equal(0, Boxcom("--c=upload", "--uid=u1", "--src=" + src, "--dst=old.zip").Exit);
+            Assert.Equal(0, Boxcom("--c=upload", "--uid=u1", "--src=" + src, "--dst=keep.zip").Exit);
 
             var run = Boxcom("--c=delete", "--uid=u1", "--dst=old.zip");
 
             Assert.True(run.Exit == 0, run.ToString());
-            Assert.False(File.Exists(Path.Combine(BackupFolder, "old.zip")));
-            Assert.True(File.Exists(Path.Combine(BackupFolder, "keep.zip")));
+            Assert.Equal(new[] { "keep.zip" }, Directory.GetFiles(BackupFolder).Select(Path.GetFileName));
         }
 
         [Fact]

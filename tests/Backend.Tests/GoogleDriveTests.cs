@@ -44,8 +44,8 @@ namespace Backend.Tests
             Assert.True(run.Exit == 0, run.ToString());
             Assert.Equal(new[] { "u1" }, run.Tagged("INFO"));
             var folder = Assert.Single(Files());
-            Assert.Equal("Cloud Backup Robot", Title(folder));
             Assert.Equal("application/vnd.google-apps.folder", folder.meta.GetProperty("MimeType").GetString());
+            Assert.Equal("root", folder.meta.GetProperty("Parents")[0].GetProperty("Id").GetString());
         }
 
         [Fact]
@@ -70,7 +70,7 @@ namespace Backend.Tests
             Assert.True(run.Exit == 0, run.ToString());
             Assert.Equal(new[] { "43", "87", "99" }, run.Tagged("PROGRESS"));
             var files = Files();
-            var folder = Assert.Single(files, f => Title(f) == "Cloud Backup Robot");
+            var folder = Assert.Single(files, f => f.meta.GetProperty("MimeType").GetString() == "application/vnd.google-apps.folder");
             var backup = Assert.Single(files, f => Title(f) == "backup.zip");
             Assert.Equal(folder.meta.GetProperty("Id").GetString(), backup.meta.GetProperty("Parents")[0].GetProperty("Id").GetString());
             Assert.Equal(data, File.ReadAllBytes(backup.data));

@@ -73,8 +73,9 @@ namespace Backend.Tests
             }
         }
 
-        // Writes string values into a key of Mono's registry below HOME (or below MONO_REGISTRY_PATH).
-        public static void Registry(string root, string key, params string[] namesAndValues)
+        // Writes string values into a key of Mono's registry below HOME (or below MONO_REGISTRY_PATH),
+        // giving the file that holds them.
+        public static string Registry(string root, string key, params string[] namesAndValues)
         {
             string dir = Path.Combine(root, key.ToLowerInvariant().Replace('\\', '/'));
             Directory.CreateDirectory(dir);
@@ -82,6 +83,7 @@ namespace Backend.Tests
             for (int i = 0; i < namesAndValues.Length; i += 2)
                 values += "<value name=\"" + namesAndValues[i] + "\" type=\"string\">" + namesAndValues[i + 1] + "</value>";
             File.WriteAllText(Path.Combine(dir, "values.xml"), "<values>" + values + "</values>");
+            return Path.Combine(dir, "values.xml");
         }
 
         // The values of the >>>TAG>>>value<<<TAG<<< blocks, in order.
