@@ -158,7 +158,7 @@ namespace Google.Apis.Drive.v2
         }
 
         // Saves the metadata and the stream's bytes, telling the bytes stored after each chunk.
-        private Data.File Store(Data.File body, Stream content, Action<long> sent = null, int chunkSize = int.MaxValue)
+        private Data.File Store(Data.File body, Stream content, int chunkSize = 1, Action<long> sent = null)
         {
             foreach (var parent in body.Parents ?? new List<ParentReference>())
             {
@@ -169,7 +169,7 @@ namespace Google.Apis.Drive.v2
             string path = Path.Combine(folder, body.Id);
             using (var data = System.IO.File.Create(path + ".data"))
             {
-                byte[] chunk = new byte[Math.Min(chunkSize, 1 << 20)];
+                byte[] chunk = new byte[chunkSize];
                 int read;
                 while ((read = content.Read(chunk, 0, chunk.Length)) > 0)
                 {
@@ -204,7 +204,7 @@ namespace Google.Apis.Drive.v2
                 var progress = new Progress { Status = UploadStatus.Uploading };
                 try
                 {
-                    ResponseBody = files.Store(body, stream, sent => { progress.BytesSent = sent; ProgressChanged?.Invoke(progress); }, ChunkSize);
+                    ResponseBody = files.Store(body, stream, ChunkSize, sent => { progress.BytesSent = sent; ProgressChanged?.Invoke(progress); });
                     progress.Status = UploadStatus.Completed;
                 }
                 catch (Exception e)
