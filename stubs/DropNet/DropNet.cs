@@ -71,13 +71,14 @@ namespace DropNet
 
         public MetaData UploadFile(string path, string fileName, Stream fileStream)
         {
-            string file = Local(path.TrimEnd('/') + "/" + fileName);
+            string filePath = path.TrimEnd('/') + "/" + fileName;
+            string file = Local(filePath);
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
             using (var stored = File.Create(file))
             {
                 fileStream.CopyTo(stored);
             }
-            return GetMetaData(path.TrimEnd('/') + "/" + fileName);
+            return GetMetaData(filePath);
         }
 
         public MetaData GetMetaData(string path)
