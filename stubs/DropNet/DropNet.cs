@@ -17,7 +17,6 @@ namespace DropNet.Models
 
     public class MetaData
     {
-        public string Path { get; set; }
         public string Size { get; set; }
         public bool Is_Deleted { get; set; }
     }
@@ -71,21 +70,21 @@ namespace DropNet
 
         public MetaData UploadFile(string path, string fileName, Stream fileStream)
         {
-            string filePath = path.TrimEnd('/') + "/" + fileName;
-            string file = Local(filePath);
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+            string remoteFile = path.TrimEnd('/') + "/" + fileName;
+            string file = Local(remoteFile);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
             using (var stored = File.Create(file))
             {
                 fileStream.CopyTo(stored);
             }
-            return GetMetaData(filePath);
+            return GetMetaData(remoteFile);
         }
 
         public MetaData GetMetaData(string path)
         {
             string file = Local(path);
             if (!File.Exists(file)) throw new FileNotFoundException("Path '" + path + "' not found");
-            return new MetaData { Path = path, Size = new FileInfo(file).Length + " bytes" };
+            return new MetaData { Size = new FileInfo(file).Length + " bytes" };
         }
 
         public MetaData Delete(string path)
@@ -98,7 +97,7 @@ namespace DropNet
 
         private string Local(string path)
         {
-            return System.IO.Path.Combine(UseSandbox ? System.IO.Path.Combine(root, "Apps", apiKey) : root, path.TrimStart('/'));
+            return Path.Combine(UseSandbox ? Path.Combine(root, "Apps", apiKey) : root, path.TrimStart('/'));
         }
     }
 }
