@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 using System.Threading;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
@@ -219,9 +220,10 @@ namespace mssqlcmd {
             Console.WriteLine("check backup premissions\n");
 
 
+            SqlConnection sqlConnection = null;
             try
             {
-                SqlConnection sqlConnection = new SqlConnection(connect_str);
+                sqlConnection = new SqlConnection(connect_str);
                 sqlConnection.Open();
 
                 SqlCommand command = new SqlCommand();
@@ -240,6 +242,7 @@ namespace mssqlcmd {
             }
             catch ( Exception ex )
             {
+                if (sqlConnection != null) sqlConnection.Close();
                 Console.WriteLine(ex.ToString());
                 printData("ERROR", ex.ToString());
                 return false;
@@ -251,9 +254,10 @@ namespace mssqlcmd {
             Console.WriteLine("check restore premissions\n" + hide_password(connect_str));
 
 
+            SqlConnection sqlConnection = null;
             try
             {
-                SqlConnection sqlConnection = new SqlConnection(connect_str);
+                sqlConnection = new SqlConnection(connect_str);
                 sqlConnection.Open();
 
                 SqlCommand command = new SqlCommand();
@@ -272,6 +276,7 @@ namespace mssqlcmd {
             }
             catch ( Exception ex )
             {
+                if (sqlConnection != null) sqlConnection.Close();
                 Console.WriteLine(ex.ToString());
                 printData("ERROR", ex.ToString());
                 return false;
@@ -415,9 +420,10 @@ namespace mssqlcmd {
 
         public static bool check_xp()
         {
+            SqlConnection sqlConnection = null;
             try
             {
-                SqlConnection sqlConnection = new SqlConnection(connect_str);
+                sqlConnection = new SqlConnection(connect_str);
                 sqlConnection.Open();
 
 
@@ -456,6 +462,7 @@ namespace mssqlcmd {
             }
             catch (Exception e)
             {
+                if (sqlConnection != null) sqlConnection.Close();
                 Console.WriteLine(e.ToString());
                 isXP = false;
                 return false;
@@ -536,7 +543,9 @@ namespace mssqlcmd {
                 {
                     File.Open(fn, FileMode.CreateNew).Close();
                 }
-                SetNamedSecurityInfo(fn, SE_OBJECT_TYPE.SE_FILE_OBJECT, DACL_SECURITY_INFORMATION, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                FileSecurity fileSecurity = File.GetAccessControl(fn);
+                fileSecurity.AddAccessRule(new FileSystemAccessRule(server.ServiceAccount, FileSystemRights.Modify, AccessControlType.Allow));
+                File.SetAccessControl(fn, fileSecurity);
             }
             catch (Exception e)
             {
@@ -736,6 +745,7 @@ namespace mssqlcmd {
         {
             if (!check_xp()) return false;
 
+            SqlConnection sqlConnection = null;
             try
             {
 
@@ -781,7 +791,7 @@ namespace mssqlcmd {
                 string
                     bck_table = "ZalroRex_temp_backup_table";
 
-                SqlConnection sqlConnection = new SqlConnection(connect_str);
+                sqlConnection = new SqlConnection(connect_str);
                 sqlConnection.Open();
                 SqlCommand command = new SqlCommand();
                 command.Connection = sqlConnection;
@@ -886,6 +896,7 @@ namespace mssqlcmd {
             }
             catch( Exception e)
             {
+                if (sqlConnection != null) sqlConnection.Close();
                 Console.WriteLine(e.ToString());
                 printData("ERROR", e.ToString());
                 del_tmp_files();
@@ -1109,13 +1120,15 @@ namespace mssqlcmd {
 
             string binary_table = "zalrorex_restote_temp_table";
 
+            SqlConnection sqlConnection = null;
+            System.IO.FileStream fs = null;
             try
             {
                 #region restore_progress
 
                 printData("PROGRESS", "0");
 
-                SqlConnection sqlConnection = new SqlConnection(connect_str);
+                sqlConnection = new SqlConnection(connect_str);
                 sqlConnection.Open();
                 SqlCommand command = new SqlCommand();
                 command.Connection = sqlConnection;
@@ -1155,7 +1168,7 @@ namespace mssqlcmd {
                     long chunksize = new System.IO.FileInfo(fn).Length;
 
                     int bufferSize = 104857600;
-                    System.IO.FileStream fs = new FileStream(fn, FileMode.Open, FileAccess.Read);
+                    fs = new FileStream(fn, FileMode.Open, FileAccess.Read);
                     int bytesRead = 0;
                     var buffer = new byte[bufferSize];
 
@@ -1311,6 +1324,8 @@ namespace mssqlcmd {
             }
             catch (Exception e)
             {
+                if (fs != null) fs.Close();
+                if (sqlConnection != null) sqlConnection.Close();
                 Console.WriteLine(e.ToString());
                 printData("ERROR", e.ToString());
                 del_tmp_files();
