@@ -2,7 +2,8 @@
  * Stand-in for Google.Apis.Drive.v2 and the Drive service, used by 004_googledrive. Each signed-in
  * user's files are kept below the user's application-data folder, in google-drive-stand-in/USER_ID:
  * ID.json holds a file's metadata and ID.data its bytes. "root" is the id of the top level; a folder
- * is a file with the MIME type application/vnd.google-apps.folder.
+ * is a file with the MIME type application/vnd.google-apps.folder. A listing gives 100 files a page,
+ * in the order of their ids.
  */
 using System;
 using System.Collections.Generic;
@@ -41,6 +42,7 @@ namespace Google.Apis.Drive.v2.Data
     public class FileList
     {
         public IList<File> Items { get; set; }
+        public string NextPageToken { get; set; }
     }
 
     public class About
@@ -83,7 +85,7 @@ namespace Google.Apis.Drive.v2
 
     public class Request<T>
     {
-        private readonly Func<T> execute;
+        protected Func<T> execute;
 
         internal Request(Func<T> execute)
         {
@@ -127,11 +129,28 @@ namespace Google.Apis.Drive.v2
             }
         }
 
-        public Request<FileList> List()
+        // The page token is the place in the listing where the page starts.
+        public class ListRequest : Request<FileList>
         {
-            return new Request<FileList>(() => new FileList
+            internal ListRequest(Func<ListRequest, FileList> execute) : base(null)
             {
-                Items = Directory.GetFiles(folder, "*.json").Select(f => JsonConvert.DeserializeObject<Data.File>(System.IO.File.ReadAllText(f))).ToList()
+                this.execute = () => execute(this);
+            }
+
+            public string PageToken { get; set; }
+        }
+
+        public ListRequest List()
+        {
+            return new ListRequest(request =>
+            {
+                string[] all = Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal).ToArray();
+                int start = request.PageToken == null ? 0 : int.Parse(request.PageToken);
+                return new FileList
+                {
+                    Items = all.Skip(start).Take(100).Select(f => JsonConvert.DeserializeObject<Data.File>(System.IO.File.ReadAllText(f))).ToList(),
+                    NextPageToken = start + 100 < all.Length ? (start + 100).ToString() : null
+                };
             });
         }
 
