@@ -26,8 +26,8 @@ namespace googledrive
         private static string clientId = "YOUR_CLIENT_ID.apps.googleusercontent.com";
         private static string clientSecret = "YOUR_CLIENT_SECRET";
         /// <summary>
-        /// Title of the backup folder; it is matched by exact title, so any item the account can
-        /// see with this title counts as the folder.
+        /// Title of the backup folder; it is matched by exact title, so any folder outside the trash
+        /// that the account can see with this title counts as the folder.
         /// </summary>
         private static string cbrFolder = "Cloud Backup Robot";
         private static string folderName = "Cloud Backup Robot";
@@ -123,8 +123,8 @@ namespace googledrive
 
 
             // Each command maps true to 0 and false to -1; the checks are independent ifs, but cmd
-            // can equal only one of them.
-            int resultCode = 0;
+            // can equal only one of them, and no command at all gives -1.
+            int resultCode = -1;
 
             if (cmd == "auth")
             {
@@ -169,6 +169,22 @@ namespace googledrive
         }
 
         /// <summary>
+        /// Lists every file the user has, following the listing from page to page.
+        /// </summary>
+        private static FileList listFiles(DriveService service)
+        {
+            FilesResource.ListRequest request = service.Files.List();
+            FileList result = request.Execute();
+            for (FileList page = result; page.NextPageToken != null; )
+            {
+                request.PageToken = page.NextPageToken;
+                page = request.Execute();
+                foreach (var file in page.Items) result.Items.Add(file);
+            }
+            return result;
+        }
+
+        /// <summary>
         /// The call to AuthorizeAsync blocks on .Result, so the first run for a uid waits until the
         /// user completes sign-in. Any failure, including one wrapped by the task, is printed in
         /// full and tagged as ERROR, and the method returns false.
@@ -209,7 +225,7 @@ namespace googledrive
                 // output.
                 printData("INFO", about.User.DisplayName);
                 // List every file the user has and output it to Standard Output
-                var result = service.Files.List().Execute();
+                var result = listFiles(service);
 
 
                 // "root" doubles as a not-found marker and as the parent used when creating the
@@ -220,7 +236,7 @@ namespace googledrive
                 // is printed.
                 foreach (var file in result.Items)
                 {
-                    if (file.Title == cbrFolder) { idCBR = file.Id; }
+                    if (file.Title == cbrFolder && file.MimeType == "application/vnd.google-apps.folder" && file.Labels.Trashed != true) { idCBR = file.Id; }
                     Console.WriteLine(file.Title + " " + file.Id+" TT: "+ file.Labels.Trashed);
                     Console.WriteLine(file.Title + " " + file.OriginalFilename + " TT: " + file.Labels.Viewed);
                 }
@@ -285,14 +301,14 @@ namespace googledrive
 
                 Console.WriteLine(about.User.DisplayName);
                 // List every file the user has and output it to Standard Output
-                var result = service.Files.List().Execute();
+                var result = listFiles(service);
 
 
                 String idCBR = "root";
 
                 foreach (var file in result.Items)
                 {
-                    if (file.Title == cbrFolder) { idCBR = file.Id; }
+                    if (file.Title == cbrFolder && file.MimeType == "application/vnd.google-apps.folder" && file.Labels.Trashed != true) { idCBR = file.Id; }
                     Console.WriteLine(file.Title + "=" + file.Id);
                 }
 
@@ -314,7 +330,8 @@ namespace googledrive
                 FilesResource.InsertMediaUpload uploadRequest = service.Files.Insert(body2, stream, "application/zip");
                 // 256 * 1024 = 262,144 bytes per chunk; the eight bytes fit in the first chunk.
                 uploadRequest.ChunkSize = 256 * 1024;  //0x40000
-                uploadRequest.Upload();
+                Google.Apis.Upload.IUploadProgress progress = uploadRequest.Upload();
+                if (progress.Status != Google.Apis.Upload.UploadStatus.Completed) throw progress.Exception;
 
                 // Delete Test File
                 service.Files.Delete(uploadRequest.ResponseBody.Id).Execute();
@@ -360,7 +377,7 @@ namespace googledrive
                 // Run an HTTP request to the API using the service.
 
                 // List every file the user has
-                var result = service.Files.List().Execute();
+                var result = listFiles(service);
 
 
                 String idCBR = "root";
@@ -369,7 +386,7 @@ namespace googledrive
                 {
                     // Unlike auth and test, it stops at the first match, so with duplicate titles
                     // the earliest listed folder is used.
-                    if (file.Title == cbrFolder) { idCBR = file.Id; break; }
+                    if (file.Title == cbrFolder && file.MimeType == "application/vnd.google-apps.folder" && file.Labels.Trashed != true) { idCBR = file.Id; break; }
                 }
 
                 // Create CBR Folder if not exists
@@ -410,7 +427,9 @@ namespace googledrive
                 // The handler fires as chunks complete, so a 1,000,000-byte file reports after
                 // about 262,144, 524,288 and 786,432 bytes, and at the end.
                 uploadRequest.ChunkSize = 256 * 1024;  //0x40000
-                uploadRequest.Upload();
+                Google.Apis.Upload.IUploadProgress progress = uploadRequest.Upload();
+                streamSF.Close();
+                if (progress.Status != Google.Apis.Upload.UploadStatus.Completed) throw progress.Exception;
 
             }
             catch (Exception e) { Console.WriteLine(e.ToString()); printData("ERROR", e.Message); return false; }
@@ -477,7 +496,7 @@ namespace googledrive
 
 
                 // List every file the user has
-                var result = service.Files.List().Execute();
+                var result = listFiles(service);
 
 
                 foreach (var file in result.Items)

@@ -90,6 +90,49 @@ namespace Backend.Tests
             Assert.DoesNotContain(Files(), f => Title(f) == "old.zip");
         }
 
+        // Writes the metadata of a file or folder straight into the stand-in's store.
+        void Stored(string id, string title, string mimeType)
+        {
+            Directory.CreateDirectory(Drive);
+            File.WriteAllText(Path.Combine(Drive, id + ".json"), JsonSerializer.Serialize(new { Id = id, Title = title, MimeType = mimeType, Labels = new { Trashed = false } }));
+        }
+
+        [Fact]
+        public void UploadAndDeleteFindFilesBeyondTheFirstListingPage()
+        {
+            for (int i = 0; i < 100; i++) Stored(i.ToString("D32"), "other" + i + ".zip", "application/zip");
+            Stored(new string('f', 32), "Cloud Backup Robot", "application/vnd.google-apps.folder");
+            string src = Path.Combine(Run.TempDir(), "src.zip");
+            File.WriteAllText(src, "backup");
+
+            var upload = GoogleDrive("--c=upload", "--uid=u1", "--src=" + src, "--dst=late.zip");
+
+            Assert.True(upload.Exit == 0, upload.ToString());
+            var backup = Assert.Single(Files(), f => Title(f) == "late.zip");
+            Assert.Equal(new string('f', 32), backup.meta.GetProperty("Parents")[0].GetProperty("Id").GetString());
+            Assert.Single(Files(), f => Title(f) == "Cloud Backup Robot");
+
+            var delete = GoogleDrive("--c=delete", "--uid=u1", "--dst=late.zip");
+
+            Assert.True(delete.Exit == 0, delete.ToString());
+            Assert.DoesNotContain(Files(), f => Title(f) == "late.zip");
+        }
+
+        // The listing still shows a backup folder that the service no longer holds.
+        [Fact]
+        public void UploadThatTheServiceRefusesFails()
+        {
+            Stored("listed", "Cloud Backup Robot", "application/vnd.google-apps.folder");
+            File.Move(Path.Combine(Drive, "listed.json"), Path.Combine(Drive, "stale.json"));
+            string src = Path.Combine(Run.TempDir(), "src.zip");
+            File.WriteAllText(src, "backup");
+
+            var run = GoogleDrive("--c=upload", "--uid=u1", "--src=" + src, "--dst=backup.zip");
+
+            Assert.Equal(255, run.Exit);
+            Assert.Equal(new[] { "File not found: listed" }, run.Tagged("ERROR"));
+        }
+
         [Fact]
         public void UploadOfAMissingSourceFails()
         {
