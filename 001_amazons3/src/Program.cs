@@ -33,7 +33,7 @@ namespace amazons3
         private static String srcFile = "";
         private static String dstFile = "";
         /// <summary>
-        /// Stays null without --c, in which case no action runs and Main returns 0.
+        /// Stays null without --c, in which case no action runs and Main returns -1.
         /// </summary>
         private static String cmd;
 
@@ -138,8 +138,8 @@ namespace amazons3
                return 0;
             }
 
-            // Remains 0 when cmd matches none of the known commands.
-            int rslStatus = 0;
+            // Remains -1 when cmd matches none of the known commands.
+            int rslStatus = -1;
 
             if (cmd == "test")
             {
@@ -180,6 +180,8 @@ namespace amazons3
 
         static Boolean test()
         {
+            String test_res_tmp = null;
+            FileStream inFile = null;
 
             try
             {
@@ -228,12 +230,12 @@ namespace amazons3
 
                     // The GUID gives each run a unique temporary file name in the system temp
                     // folder.
-                    String test_res_tmp = Path.GetTempPath() + System.Guid.NewGuid().ToString() + ".txt";
+                    test_res_tmp = Path.GetTempPath() + System.Guid.NewGuid().ToString() + ".txt";
                     File.WriteAllText(test_res_tmp, "Test Test Test Test Test Test Test Test Test Test Test Test Test Test Test Test");
 
                     Console.WriteLine("TMP CREATE:" + test_res_tmp);
 
-                    FileStream inFile = new FileStream(test_res_tmp, FileMode.Open);
+                    inFile = new FileStream(test_res_tmp, FileMode.Open);
                     Console.WriteLine("Test Upload");
                     PutObjectRequest reqTest = new PutObjectRequest();
                     reqTest.BucketName = bucket;
@@ -278,6 +280,11 @@ namespace amazons3
                 Console.WriteLine(ex.ToString());
                 printData("ERROR", ex.Message);
             }
+            finally
+            {
+                if (inFile != null) inFile.Close();
+                if (test_res_tmp != null) File.Delete(test_res_tmp);
+            }
 
 
 
@@ -291,8 +298,7 @@ namespace amazons3
 
                 // The source file is opened before any network call, so a missing file throws and
                 // fails the upload without contacting S3.
-                FileStream inFile = new FileStream(srcFile, FileMode.Open);
-
+                using (FileStream inFile = new FileStream(srcFile, FileMode.Open))
                 // Unlike test, this client is built from the region alone, not from the config
                 // that carries the SSL setting.
                 using (IAmazonS3 S3Client = AWSClientFactory.CreateAmazonS3Client(accessKey, secretKey, RegionEndpoint.USEast1))
