@@ -185,6 +185,14 @@ namespace googledrive
         }
 
         /// <summary>
+        /// True for the backup folder: a folder titled cbrFolder that is not in the trash.
+        /// </summary>
+        private static bool isCbrFolder(Google.Apis.Drive.v2.Data.File file)
+        {
+            return file.Title == cbrFolder && file.MimeType == "application/vnd.google-apps.folder" && file.Labels.Trashed != true;
+        }
+
+        /// <summary>
         /// The call to AuthorizeAsync blocks on .Result, so the first run for a uid waits until the
         /// user completes sign-in. Any failure, including one wrapped by the task, is printed in
         /// full and tagged as ERROR, and the method returns false.
@@ -236,7 +244,7 @@ namespace googledrive
                 // is printed.
                 foreach (var file in result.Items)
                 {
-                    if (file.Title == cbrFolder && file.MimeType == "application/vnd.google-apps.folder" && file.Labels.Trashed != true) { idCBR = file.Id; }
+                    if (isCbrFolder(file)) { idCBR = file.Id; }
                     Console.WriteLine(file.Title + " " + file.Id+" TT: "+ file.Labels.Trashed);
                     Console.WriteLine(file.Title + " " + file.OriginalFilename + " TT: " + file.Labels.Viewed);
                 }
@@ -308,7 +316,7 @@ namespace googledrive
 
                 foreach (var file in result.Items)
                 {
-                    if (file.Title == cbrFolder && file.MimeType == "application/vnd.google-apps.folder" && file.Labels.Trashed != true) { idCBR = file.Id; }
+                    if (isCbrFolder(file)) { idCBR = file.Id; }
                     Console.WriteLine(file.Title + "=" + file.Id);
                 }
 
@@ -386,7 +394,7 @@ namespace googledrive
                 {
                     // Unlike auth and test, it stops at the first match, so with duplicate titles
                     // the earliest listed folder is used.
-                    if (file.Title == cbrFolder && file.MimeType == "application/vnd.google-apps.folder" && file.Labels.Trashed != true) { idCBR = file.Id; break; }
+                    if (isCbrFolder(file)) { idCBR = file.Id; break; }
                 }
 
                 // Create CBR Folder if not exists
