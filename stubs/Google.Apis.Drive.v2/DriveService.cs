@@ -85,7 +85,7 @@ namespace Google.Apis.Drive.v2
 
     public class Request<T>
     {
-        protected Func<T> execute;
+        private readonly Func<T> execute;
 
         internal Request(Func<T> execute)
         {
@@ -130,28 +130,32 @@ namespace Google.Apis.Drive.v2
         }
 
         // The page token is the place in the listing where the page starts.
-        public class ListRequest : Request<FileList>
+        public class ListRequest
         {
-            internal ListRequest(Func<ListRequest, FileList> execute) : base(null)
+            private readonly string folder;
+
+            internal ListRequest(string folder)
             {
-                this.execute = () => execute(this);
+                this.folder = folder;
             }
 
             public string PageToken { get; set; }
-        }
 
-        public ListRequest List()
-        {
-            return new ListRequest(request =>
+            public FileList Execute()
             {
                 string[] all = Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal).ToArray();
-                int start = request.PageToken == null ? 0 : int.Parse(request.PageToken);
+                int start = PageToken == null ? 0 : int.Parse(PageToken);
                 return new FileList
                 {
                     Items = all.Skip(start).Take(100).Select(f => JsonConvert.DeserializeObject<Data.File>(System.IO.File.ReadAllText(f))).ToList(),
                     NextPageToken = start + 100 < all.Length ? (start + 100).ToString() : null
                 };
-            });
+            }
+        }
+
+        public ListRequest List()
+        {
+            return new ListRequest(folder);
         }
 
         public InsertRequest Insert(Data.File body)
