@@ -111,12 +111,11 @@ namespace mssqlcmd {
         private static int Main(string[] args)
         {
             #region Params
-            char[] trim_symbols = new char[] {' ',(char)0x0D,(char)0x0A,(char)0x09,(char)0x22 };
+            char[] trim_symbols = new char[] {' ','\r','\n','\t','"' };
             db_sizes = new Dictionary<string, double>();
 
-            foreach(var p_temp in args)
+            foreach(var p in args)
             {
-                string p = p_temp;
                 if ( p.StartsWith(@"--c=") ) { cmd = p.Substring(4).Trim(trim_symbols); }
 
                 if ( p.StartsWith(@"--srv=") ) { srv = p.Substring(6).Trim(trim_symbols); }
@@ -315,10 +314,7 @@ namespace mssqlcmd {
                 printData("MSG", "Version: " + server.Version.ToString());
                 sqlVersion = server.Version.ToString();
 
-                var databasesCollection = server.Databases.Cast<Database>()
-                    .Select(database => database);
-
-                Database[] all_bases = databasesCollection.ToArray();
+                Database[] all_bases = server.Databases.Cast<Database>().ToArray();
                 foreach (Database dbase in all_bases)
                 {
                     bool sterr = false;
@@ -482,7 +478,6 @@ namespace mssqlcmd {
             SqlDataReader resset = command.ExecuteReader();
             while ( resset.Read() )
             {
-                string r = string.Empty;
                 for ( int i = 0; i < resset.FieldCount; i++ )
                 {
                     string s = resset.GetValue(i).ToString().Trim();
@@ -619,7 +614,6 @@ namespace mssqlcmd {
                 string zip_file_name = "";
                 while (resset.Read())
                 {
-                    string r = string.Empty;
                     for (int i = 0; i < resset.FieldCount; i++)
                     {
                         string s = resset.GetValue(i).ToString().Trim();
@@ -684,7 +678,6 @@ namespace mssqlcmd {
                 SqlDataReader resset = command.ExecuteReader();
                 while ( resset.Read() )
                 {
-                    string r = string.Empty;
                     for ( int i = 0; i < resset.FieldCount; i++ )
                     {
                         string s = resset.GetValue(i).ToString().Trim();
@@ -840,10 +833,8 @@ namespace mssqlcmd {
                         db.Fill(ds);
                         DataRow row = ds.Tables[0].Rows[0];
 
-                        byte[] binaryData = new byte[0];
-                        binaryData = (byte[])row["bck"];
-                        Int32 binaryDataSize = new Int32();
-                        binaryDataSize = binaryData.GetUpperBound(0) + 1;
+                        byte[] binaryData = (byte[])row["bck"];
+                        Int32 binaryDataSize = binaryData.GetUpperBound(0) + 1;
 
                         if ( arc != "" )
                         {
@@ -1277,24 +1268,23 @@ namespace mssqlcmd {
                 {
                     rel_i++;
                     string filetype = drFileRow["Type"].ToString();
-                    var originalfilename = drFileRow["LogicalName"].ToString();
                     var logicalfilename = drFileRow["LogicalName"].ToString();
-                    string FileNmaeWithOldExt = "";
+                    string physicalfilename = "";
                     if (filetype == "L")
                     {
-                        FileNmaeWithOldExt = System.IO.Path.Combine(server.Information.MasterDBLogPath, dbname + "_" + rel_i + "_Log.ldf");
+                        physicalfilename = System.IO.Path.Combine(server.Information.MasterDBLogPath, dbname + "_" + rel_i + "_Log.ldf");
                     }
                     else if (filetype == "D")
-                        FileNmaeWithOldExt = System.IO.Path.Combine(server.Information.MasterDBPath, dbname + "_" + rel_i + ".mdf");
+                        physicalfilename = System.IO.Path.Combine(server.Information.MasterDBPath, dbname + "_" + rel_i + ".mdf");
 
-                    if (FileNmaeWithOldExt != "")
+                    if (physicalfilename != "")
                     {
 
                         Console.WriteLine(logicalfilename);
-                        Console.WriteLine(FileNmaeWithOldExt);
-                        Console.WriteLine(File.Exists(FileNmaeWithOldExt));
+                        Console.WriteLine(physicalfilename);
+                        Console.WriteLine(File.Exists(physicalfilename));
 
-                        srestore.RelocateFiles.Add(new RelocateFile(logicalfilename, FileNmaeWithOldExt));
+                        srestore.RelocateFiles.Add(new RelocateFile(logicalfilename, physicalfilename));
 
                     }
                 }
@@ -1413,24 +1403,23 @@ namespace mssqlcmd {
                 {
                     rel_i++;
                     string filetype = drFileRow["Type"].ToString();
-                    var originalfilename = drFileRow["LogicalName"].ToString();
                     var logicalfilename = drFileRow["LogicalName"].ToString();
-                    string FileNmaeWithOldExt = "";
+                    string physicalfilename = "";
                     if (filetype == "L")
                     {
-                        FileNmaeWithOldExt = System.IO.Path.Combine(server.Information.MasterDBLogPath, dbname + "_" + rel_i + "_Log.ldf");
+                        physicalfilename = System.IO.Path.Combine(server.Information.MasterDBLogPath, dbname + "_" + rel_i + "_Log.ldf");
                     }
                     else if (filetype == "D")
-                        FileNmaeWithOldExt = System.IO.Path.Combine(server.Information.MasterDBPath, dbname + "_" + rel_i + ".mdf");
+                        physicalfilename = System.IO.Path.Combine(server.Information.MasterDBPath, dbname + "_" + rel_i + ".mdf");
 
-                    if (FileNmaeWithOldExt != "")
+                    if (physicalfilename != "")
                     {
 
                         Console.WriteLine(logicalfilename);
-                        Console.WriteLine(FileNmaeWithOldExt);
-                        Console.WriteLine(File.Exists(FileNmaeWithOldExt));
+                        Console.WriteLine(physicalfilename);
+                        Console.WriteLine(File.Exists(physicalfilename));
 
-                        srestore.RelocateFiles.Add(new RelocateFile(logicalfilename, FileNmaeWithOldExt));
+                        srestore.RelocateFiles.Add(new RelocateFile(logicalfilename, physicalfilename));
 
                     }
                 }
