@@ -22,29 +22,29 @@ namespace dropbox
 
         static int Main(string[] args)
         {
-            char[] quoteChars = { ' ', '\r', '\n', '\t', '"' };
+            char[] trimChars = { ' ', '\r', '\n', '\t', '"' };
 
             foreach (string s in args)
             {
                 if (s.StartsWith("--c="))
                 {
-                    cmd = s.Substring("--c=".Length).Trim(quoteChars);
+                    cmd = s.Substring("--c=".Length).Trim(trimChars);
                 }
                 if (s.StartsWith("--t="))
                 {
-                    token = s.Substring("--t=".Length).Trim(quoteChars);
+                    token = s.Substring("--t=".Length).Trim(trimChars);
                 }
                 if (s.StartsWith("--s="))
                 {
-                    secret = s.Substring("--s=".Length).Trim(quoteChars);
+                    secret = s.Substring("--s=".Length).Trim(trimChars);
                 }
                 if (s.StartsWith("--src="))
                 {
-                    srcFile = s.Substring("--src=".Length).Trim(quoteChars);
+                    srcFile = s.Substring("--src=".Length).Trim(trimChars);
                 }
                 if (s.StartsWith("--dst="))
                 {
-                    dstFile = s.Substring("--dst=".Length).Trim(quoteChars);
+                    dstFile = s.Substring("--dst=".Length).Trim(trimChars);
                 }
             }
 
@@ -68,14 +68,14 @@ namespace dropbox
             }
             else 
             { 
-                int flag = 0;
+                int resultCode = 0;
 
-                if (cmd == "auth"    ) flag = authBrowser() ? 0 : -1;
-                if (cmd == "test"    ) flag = authTest() ? 0 : -1;
-                if (cmd == "upload"  ) flag = upload() ? 0 : -1;
-                if (cmd == "delete"  ) flag = delete() ? 0 : -1;
+                if (cmd == "auth"    ) resultCode = authBrowser() ? 0 : -1;
+                if (cmd == "test"    ) resultCode = authTest() ? 0 : -1;
+                if (cmd == "upload"  ) resultCode = upload() ? 0 : -1;
+                if (cmd == "delete"  ) resultCode = delete() ? 0 : -1;
 
-                return flag;
+                return resultCode;
             }
         }
 
