@@ -28,36 +28,6 @@ namespace mssqlcmd {
         public static extern int RegOpenKeyEx(IntPtr hKey, string subKey, int ulOptions, int samDesired, out int phkResult);
 
 
-        const Int32 DACL_SECURITY_INFORMATION = 0x00000004;
-
-        public enum SE_OBJECT_TYPE
-        {
-            SE_UNKNOWN_OBJECT_TYPE = 0,
-            SE_FILE_OBJECT,
-            SE_SERVICE,
-            SE_PRINTER,
-            SE_REGISTRY_KEY,
-            SE_LMSHARE,
-            SE_KERNEL_OBJECT,
-            SE_WINDOW_OBJECT,
-            SE_DS_OBJECT,
-            SE_DS_OBJECT_ALL,
-            SE_PROVIDER_DEFINED_OBJECT,
-            SE_WMIGUID_OBJECT,
-            SE_REGISTRY_WOW64_32KEY
-        }
-
-        [DllImport("advapi32.dll", EntryPoint = "SetNamedSecurityInfoW", CharSet = CharSet.Unicode, ExactSpelling = true)]
-        static extern int SetNamedSecurityInfo(
-          String objectName,
-          SE_OBJECT_TYPE objectType,
-          UInt32 scurityInfo,
-          IntPtr sidOwner,
-          IntPtr sidGroup,
-          IntPtr dacl,
-          IntPtr sacl
-        );
-
         #endregion // grant folder access
 
         #region
